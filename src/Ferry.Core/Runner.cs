@@ -246,10 +246,7 @@ public static class Runner
                 o.Control.Ct.ThrowIfCancellationRequested();
                 var ri = new RunItem
                 {
-                    Verb = item.Op switch { Op.Remove => "Remove", Op.RemoveDir => "Remove folder",
-                                            Op.Copy => "Copy", Op.MakeDir => "Create folder",
-                                            Op.Conflict => "Conflict", Op.CaseFix => "Rename",
-                                            _ => "Update" },
+                    Verb = item.Verb,
                     To = item.To, Rel = item.Rel, Size = item.PutAsideSize, At = Clock.Now
                 };
                 try

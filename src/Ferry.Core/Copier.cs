@@ -59,7 +59,7 @@ public static class Copier
 
     /// <summary>Copies to a file that must not exist yet, pacing every block, and hashes the bytes written so the agreement
     /// check needs no second read. Null when it was not asked for.</summary>
-    public static byte[]? CopyTo(string from, string temp, bool hash, CopyControl c)
+    public static byte[]? CopyTo(string from, string temp, bool verify, CopyControl c)
     {
         byte[]? digest = null;
         bool made = false;
@@ -71,7 +71,7 @@ public static class Copier
             using var dst = new FileStream(Paths.Lp(temp), FileMode.CreateNew, FileAccess.Write, FileShare.None, 1, FileOptions.SequentialScan);
             made = true;
             if (length > 0) dst.SetLength(length);   // reserve the whole run before the first byte, so the writes follow each other
-            using var hasher = hash ? IncrementalHash.CreateHash(HashAlgorithmName.SHA256) : null;
+            using var hasher = verify ? IncrementalHash.CreateHash(HashAlgorithmName.SHA256) : null;
             byte[] buf = new byte[length > (64 << 20) ? Large : Small];
             long done = 0;
             while (true)
@@ -98,7 +98,7 @@ public static class Copier
 
     /// <summary>The sha-256 of a file. When asked to read from the disk it first tries to bypass the cache; if that
     /// fails for any reason other than cancellation or the file being in use, it reads through the cache instead.</summary>
-    public static byte[] HashFile(string path, CopyControl c, bool fromDisk)
+    public static byte[] HashFile(string path, CopyControl c, bool fromDisk = false)
     {
         if (fromDisk)
             try { return HashUnbuffered(path, c); }

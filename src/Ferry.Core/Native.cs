@@ -111,7 +111,7 @@ public static class Native {
   public static bool DirExists(string path) => Stat(path) is { } d && (d.Attributes & Dir) != 0;
   public static bool FileExists(string path) => Stat(path) is { } d && (d.Attributes & Dir) == 0;
 
-  public static (uint serial, string label, string fs, long total)? VolumeInfo(string root) {
+  public static (uint Serial, string Label, string Fs, long Total)? VolumeInfo(string root) {
     if (!root.EndsWith('\\')) root += "\\";
     var fs = new StringBuilder(261);
     var label = new StringBuilder(261);
