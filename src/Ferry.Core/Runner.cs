@@ -244,6 +244,9 @@ public static class Runner
             foreach (var item in items)
             {
                 o.Control.Ct.ThrowIfCancellationRequested();
+                // Between two files is the one place a run is stopped from outside.
+                if ((halted = o.StopBetweenFiles?.Invoke()) != null) return;
+                p.Current = item.Rel;
                 var ri = new RunItem
                 {
                     Verb = item.Verb,
@@ -287,6 +290,15 @@ public static class Runner
                     rec.Skipped++;
                     continue;
                 }
+                catch (Exception e) when (Native.InUse(e))
+                {
+                    // Open in another program: tried once more after the wait, then left for the shadow copy and a later run
+                    ri.Result = second ? "Skipped" : "Waiting"; ri.Detail = Plain(e);
+                    x.Out.Items.Add(ri);
+                    if (!second) again.Add(item);
+                    else { rec.Skipped++; x.Out.InUse.Add(item); }
+                    continue;
+                }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception e)
                 {
@@ -295,7 +307,11 @@ public static class Runner
                     rec.Errors++;
                     continue;
                 }
-                finally { if (item.Op is Op.Copy or Op.Update or Op.Conflict) copyWatch.Stop(); }
+                finally
+                {
+                    if (item.Op is Op.Copy or Op.Update or Op.Conflict) copyWatch.Stop();
+                    if (ri.Result != "Waiting") Interlocked.Increment(ref p.FilesDone);
+                }
             }
         }
 
@@ -326,6 +342,7 @@ public static class Runner
                     foreach (var item in asked)
                     {
                         o.Control.Ct.ThrowIfCancellationRequested();
+                        p.Current = item.Rel;
                         var ri = x.Out.Items.LastOrDefault(y => y.Key == item.Key);
                         try
                         {
