@@ -177,7 +177,7 @@ public sealed class MainWindow : Window
 
         // The footer label: dim for an active licence, accent otherwise.
         _licence.Text = Licensing.ShortLabel(status);
-        _licence.Foreground = status.State == LicenceState.Active ? Kit.Dim : Kit.Accent;
+        _licence.Foreground = status.State == LicenceState.Licensed ? Kit.Dim : Kit.Accent;
 
         if (full)
         {

@@ -9,7 +9,7 @@ namespace Ferry.Ui;
 /// </summary>
 public sealed class ComparePage : PageBase
 {
-    readonly JobPicker _picker = new(system: false);
+    readonly JobPicker _picker = new(withAll: false);
     readonly Button _go = new() { Content = "Compare now" };
     readonly TextBlock _status = Kit.T("", 12.5, Kit.Dim, wrap: true);
     readonly TextBlock _summary = Kit.T("", 14, wrap: true);
@@ -128,7 +128,7 @@ public sealed class ComparePage : PageBase
 
     static string Where(PlanItem i) => i.Op switch
     {
-        Op.Update or Op.Hole => i.To == Side.Dest ? "→ destination" : "→ source",
+        Op.Update => i.To == Side.Dest ? "→ destination" : "→ source",
         Op.Conflict => "both sides",
         _ => i.To == Side.Dest ? "at destination" : "at source"
     };
@@ -148,9 +148,9 @@ public sealed class ComparePage : PageBase
         }
 
         _rows = [.. plan.Items.Select(i => new Row(i.Verb, Where(i),
-            i.Rel + (i.Op == Op.Copy ? "  →  " + i.NewName : ""),
+            i.Rel + (i.Op == Op.CaseFix ? "  →  " + i.NewName : ""),
             i.Op is Op.Copy or Op.Update or Op.Conflict ? -1 : i.Size, i.Why,
-            i.Op == Op.Conflict || i.ConflictNote != "" ? 4 : i.Op == Op.Copy ? 1 : i.Op == Op.Update ? 2 : i.Op is Op.Remove or Op.Trash ? 3 : 0))];
+            i.Op == Op.Conflict || i.ConflictNote != "" ? 4 : i.Op == Op.Copy ? 1 : i.Op == Op.Update ? 2 : i.Op == Op.Remove ? 3 : 0))];
         _rows.AddRange(plan.Skipped.Select(s => new Row("Leave alone", s.Side == Side.Dest ? "at destination" : "at source", s.Rel, s.Size, s.Why, 5)));
 
         int copies = plan.Items.Count(i => i.Op == Op.Copy), conf = plan.Conflicts;

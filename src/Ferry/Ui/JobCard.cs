@@ -16,9 +16,9 @@ public sealed class JobCard : Border
 {
     readonly string _id;
     readonly Ellipse _dot = Kit.Dot(Kit.Grey);
-    readonly TextBlock _name = Kit.T("", 17, Bold: true);
+    readonly TextBlock _name = Kit.T("", 17, bold: true);
     readonly TextBlock _mode = Kit.T("", 12, Kit.Dim);
-    readonly TextBlock _paths = Kit.T("", 12.5, Kit.Dim, Mono: true);
+    readonly TextBlock _paths = Kit.T("", 12.5, Kit.Dim, mono: true);
     readonly TextBlock _last = Kit.T("", 12.5, null, false, true);
     readonly TextBlock _message = Kit.T("", 12, Kit.Dim, false, true);
     readonly TextBlock _next = Kit.T("", 12.5, null, false, true);
@@ -151,7 +151,7 @@ public sealed class JobCard : Border
         static StackPanel Fact(string label, params TextBlock[] values)
         {
             var p = new StackPanel();
-            p.Children.Add(Kit.T(label.ToUpperInvariant(), 10.5, Kit.Faint, Bold: true));
+            p.Children.Add(Kit.T(label.ToUpperInvariant(), 10.5, Kit.Faint, bold: true));
             foreach (var v in values)
             {
                 v.Margin = new Thickness(0, 3, 0, 0);

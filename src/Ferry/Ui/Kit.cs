@@ -170,11 +170,16 @@ public static class Kit
         catch (System.Exception ex) { Log.Write("Clipboard: " + ex.Message); }
     }
 
-    public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false, bool wrap = false)
-        => new() { Text = text, FontSize = size, Foreground = fg ?? Fg,
+    public static TextBlock T(string text, double size = 13, Brush? color = null, bool bold = false, bool wrap = false, bool italic = false, bool mono = false)
+    {
+        var t = new TextBlock { Text = text, FontSize = size, Foreground = color ?? Fg,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+            FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
             TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap };
+        if (mono) t.FontFamily = new FontFamily("Consolas");
+        return t;
+    }
 
     public static TextBlock Caption(string text)
         => new() { Text = text.ToUpperInvariant(), FontSize = 11, Foreground = Dim,

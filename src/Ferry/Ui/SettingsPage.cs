@@ -104,7 +104,7 @@ public sealed class SettingsPage : PageBase
         ((RadioButton)_themes.Children[Math.Max(0, theme)]).IsChecked = true;
         var dev = Clock.Speed > 1 ? $"\nDevelopment build: the clock runs {Clock.Speed:0}x faster than real time." : "";
         _about.Text = $"Ferry {Licensing.Version}\n" +
-                      $"Jobs, sync records and history are kept in {Paths.DataDir}. The backups themselves are ordinary files in each job's destination folder, with older versions in a \"… {Paths.VersionsFolderSuffix}\" folder beside it.\n" +
+                      $"Jobs, sync records and history are kept in {Paths.DataDir}. The backups themselves are ordinary files in each job's destination folder, with older versions in a \"… {Paths.VersionsSuffix}\" folder beside it.\n" +
                       $"No cloud, no account, no telemetry, and no passwords stored. Ferry contacts only the network shares you set up as job folders, and {new Uri(Licensing.WebsiteBase).Host} for the licence and update check." + dev;
         _loading = false;
     }
