@@ -47,7 +47,7 @@ public sealed class Plan
         }
         Add(Op.Copy, "copy", "new file");
         Add(Op.Update, "update", "file");
-        Add(Op.Remove, "move to the versions area", "file");
+        Add(Op.Remove, "set aside", "file");
         Add(Op.MakeDir, "create", "folder");
         Add(Op.RemoveDir, "remove", "empty folder");
         Add(Op.CaseFix, "rename", "item");
