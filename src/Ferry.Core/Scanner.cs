@@ -109,10 +109,9 @@ public static class Scanner
         if (f.SkipExtensions.Any(e => Bare(e).Equals(ext, StringComparison.OrdinalIgnoreCase))) return true;
         if (f.MinSize > 0 && size < f.MinSize || f.MaxSize > 0 && size > f.MaxSize) return true;
         // "Take only" keeps a file that a line names, or that sits in a folder a line names.
-        var take = f.Include.Where(p => p.Trim() != "").ToList();
-        if (take.Count == 0) return false;
+        if (!f.Include.Any(p => p.Trim() != "")) return false;
         for (string r = rel; r != ""; r = Paths.Parent(r))
-            if (take.Any(p => Hit(p, r))) return false;
+            if (f.Include.Any(p => Hit(p, r))) return false;
         return true;
     }
 
