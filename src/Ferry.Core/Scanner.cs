@@ -65,6 +65,7 @@ public static class Scanner
                     if ((d.Attributes & Native.Reparse) != 0 && d.Reserved0 is Native.TagSymlink or Native.TagMountPoint)
                     {
                         tree.Skips.Add(new Skipped { Rel = rel, Side = side, Why = "A link to another place. Ferry does not follow links, so what it points at is not copied from here." });
+                        (dir ? tree.IgnoredDirs : tree.IgnoredFiles).Add(rel);
                         continue;
                     }
                     if (LeftOut(filters, rel, dir, d.Attributes, d.Size))
@@ -76,6 +77,7 @@ public static class Scanner
                     if (!dir && !verify && (d.Attributes & Online) != 0)
                     {
                         tree.Skips.Add(new Skipped { Rel = rel, Side = side, Size = d.Size, Why = "An online-only cloud file. It is not downloaded to be copied unless the job asks for that." });
+                        tree.IgnoredFiles.Add(rel);
                         continue;
                     }
                     tree.Items[rel] = new Entry { Rel = rel, Dir = dir, Size = dir ? 0 : d.Size, Mtime = d.Written };
