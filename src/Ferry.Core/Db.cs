@@ -18,8 +18,8 @@ public sealed class Db
         CREATE TABLE IF NOT EXISTS runs (id INTEGER PRIMARY KEY AUTOINCREMENT, job TEXT NOT NULL, started INTEGER NOT NULL, ended INTEGER NOT NULL, json TEXT NOT NULL);
         CREATE TABLE IF NOT EXISTS items (run INTEGER NOT NULL, problem INTEGER NOT NULL, json TEXT NOT NULL);
         CREATE INDEX IF NOT EXISTS items_run ON items (run);
-        CREATE TABLE IF NOT EXISTS sync (job TEXT NOT NULL, rel TEXT NOT NULL COLLATE NOCASE, json TEXT NOT NULL, PRIMARY KEY (job, rel));
-        CREATE TABLE IF NOT EXISTS versions (id INTEGER PRIMARY KEY AUTOINCREMENT, job TEXT NOT NULL, rel TEXT NOT NULL COLLATE NOCASE, archived INTEGER NOT NULL, size INTEGER NOT NULL, json TEXT NOT NULL);
+        CREATE TABLE IF NOT EXISTS sync (job TEXT NOT NULL, rel TEXT NOT NULL COLLATE FOLD, json TEXT NOT NULL, PRIMARY KEY (job, rel));
+        CREATE TABLE IF NOT EXISTS versions (id INTEGER PRIMARY KEY AUTOINCREMENT, job TEXT NOT NULL, rel TEXT NOT NULL COLLATE FOLD, archived INTEGER NOT NULL, size INTEGER NOT NULL, json TEXT NOT NULL);
         CREATE TABLE IF NOT EXISTS conflicts (id INTEGER PRIMARY KEY AUTOINCREMENT, open INTEGER NOT NULL, json TEXT NOT NULL);
         """;
 
@@ -33,6 +33,8 @@ public sealed class Db
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         _c = new SqliteConnection("Data Source=" + file);
         _c.Open();
+        // Names compare as the engine's dictionaries do (OrdinalIgnoreCase), accented letters too.
+        _c.CreateCollation("FOLD", (a, b) => string.Compare(a, b, StringComparison.OrdinalIgnoreCase));
         Exec(Schema);
     }
 

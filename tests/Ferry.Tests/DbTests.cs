@@ -90,10 +90,13 @@ public sealed class DbTests : IDisposable
         db.PutSync("a", new SyncRow { Rel = @"Docs\Letter.txt", SSize = 1 });
         db.PutSync("a", new SyncRow { Rel = @"docs\LETTER.TXT", SSize = 2 });
         db.PutSync("a", new SyncRow { Rel = @"Docs\Other.txt", SSize = 3 });
+        db.PutSync("a", new SyncRow { Rel = @"Briefe\Ärger.txt", SSize = 4 });
+        db.PutSync("a", new SyncRow { Rel = @"Briefe\ärger.txt", SSize = 5 });
 
         var rows = db.LoadSync("a");
-        Assert.Equal(2, rows.Count);
+        Assert.Equal(3, rows.Count);
         Assert.Equal(2, rows[@"DOCS\letter.txt"].SSize);
+        Assert.Equal(5, rows[@"BRIEFE\ÄRGER.TXT"].SSize);
 
         db.DropSync("a", @"DOCS\OTHER.TXT");
         Assert.False(db.LoadSync("a").ContainsKey(@"Docs\Other.txt"));
