@@ -50,7 +50,10 @@ public static class Runner
         // Remember which drive each folder was on the first time round.
         job.SourceVol ??= sv.Ref;
         job.DestVol ??= dv.Ref;
+        // The same drive found by its identity under another letter: an approved job stays approved.
+        bool approved = !job.NeedsReview;
         job.Source = src; job.Dest = dst;
+        if (approved) job.R.ApprovedHash = job.Hash();
         return Volumes.Check(job, Array.Empty<Job>());
     }
 
