@@ -46,7 +46,7 @@ public sealed class JobCard : Border
         _run = Kit.Ghost("Run now", () =>
         {
             var st = engine.Status(_id);
-            if (st.State == "Running" || st.State == "Queued")
+            if (st.State == "Running" || st.State == "Queued" || st.State == "Comparing")
             {
                 engine.Cancel(_id);
                 say("Stopping. The file being copied is abandoned cleanly; nothing half-copied is left.");
