@@ -120,6 +120,7 @@ public sealed class App : Application
     /// <summary>Queues every job that can run, and says what happened.</summary>
     public static string RunAll()
     {
+        if (!Licensing.Full) return "The trial has ended: no job runs until a licence key is entered.";
         var (queued, review) = Engine.RunAll();
         var said = queued > 0 ? Fmt.Count(queued, "job") + " queued; they run one after another."
             : "No job was queued: each one is switched off, already running or waiting its turn.";
