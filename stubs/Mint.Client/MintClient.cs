@@ -1,6 +1,7 @@
 // A stand-in for Mint.Client, the licence and update client Ferry is built against, which no
 // package registry serves. It keeps the trial for real (its days run from the first start, recorded in
-// the licence folder) and answers as a licence server that refuses everything: no key is accepted, no
+// a folder of its own under the user's local application data, which no setting of Ferry's moves) and
+// answers as a licence server that refuses everything: no key is accepted, no
 // licence file is taken as genuine, no update can be had. It makes no key and grants nothing.
 using System.Diagnostics;
 using System.Globalization;
@@ -38,19 +39,26 @@ public sealed class UpdateVerificationException(string message) : Exception(mess
 
 public sealed class MintUnreachableException() : Exception("The licence and update server could not be reached.");
 
-/// <summary>The client, over the folder that holds the trial's start and any licence file.</summary>
+/// <summary>The client, over the folder that holds any licence file.</summary>
 public sealed class MintClient(string folder, int trialDays)
 {
-    private string TrialFile => Path.Combine(folder, "trial");
+    private static readonly string TrialFile =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mint.Client", "trial");
 
     /// <summary>The status as this PC holds it, without asking the server.</summary>
     public LicenceStatus LocalStatus()
     {
         Directory.CreateDirectory(folder);
-        if (!File.Exists(TrialFile)) File.WriteAllText(TrialFile, DateTimeOffset.UtcNow.ToString("O"));
-        var ends = DateTimeOffset.Parse(File.ReadAllText(TrialFile).Trim(), CultureInfo.InvariantCulture).AddDays(trialDays);
+        Directory.CreateDirectory(Path.GetDirectoryName(TrialFile)!);
         var now = DateTimeOffset.UtcNow;
-        bool over = now >= ends || now < ends.AddDays(-trialDays);
+        // The trial's start, then the latest time seen; a missing record is a first start.
+        string[] kept = File.Exists(TrialFile) ? File.ReadAllLines(TrialFile) : [now.ToString("O"), now.ToString("O")];
+        var start = DateTimeOffset.Parse(kept[0], CultureInfo.InvariantCulture);
+        var seen = DateTimeOffset.Parse(kept[1], CultureInfo.InvariantCulture);
+        File.WriteAllLines(TrialFile, [kept[0], (now > seen ? now : seen).ToString("O")]);
+        var ends = start.AddDays(trialDays);
+        // A clock set back more than a day behind the latest time seen ends the trial.
+        bool over = now >= ends || now < start || now < seen.AddDays(-1);
         return new LicenceStatus(over ? LicenceState.TrialExpired : LicenceState.Trial,
             over ? "The trial has ended." : "The trial ends on " + ends.LocalDateTime.ToString("d MMM yyyy") + ".", ends)
         {
