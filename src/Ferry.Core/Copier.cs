@@ -38,7 +38,7 @@ public sealed class CopyControl
         if (Limit <= 0) return;
         _sent += bytes;
         double ahead = _sent / (double)Limit - _watch.Elapsed.TotalSeconds;
-        if (ahead > 0.01) Ct.WaitHandle.WaitOne(TimeSpan.FromSeconds(Math.Min(ahead, 2)));
+        if (ahead > 0.01) Ct.WaitHandle.WaitOne(TimeSpan.FromSeconds(ahead));
         Ct.ThrowIfCancellationRequested();
 
         if (_watch.Elapsed.TotalSeconds > 5)                  // an unused budget must not bank into a burst

@@ -29,4 +29,13 @@ public sealed class RunnerTests
         };
         Assert.Equal(expected, Runner.Plain(e));
     }
+
+    [Fact]
+    public void ASpeedLimitHoldsWhenOneBufferIsFarAheadOfIt()
+    {
+        var c = new CopyControl { Limit = 1_000_000 };
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        c.Pace(2_500_000);
+        Assert.True(watch.Elapsed.TotalSeconds >= 2.4, $"paced for {watch.Elapsed.TotalSeconds:0.0} s");
+    }
 }
