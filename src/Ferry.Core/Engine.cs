@@ -662,12 +662,12 @@ public sealed class Engine : IDisposable
                 if (job.OverdueDays > 0 && Settings.NotifyOverdue && job.R.OverdueNoted == 0)
                 {
                     var since = job.R.LastOk > 0 ? job.R.LastOk : job.R.Created;
-                    if (since > 0 && now - since >= job.OverdueDays * 86_400_000L)
+                    if (since > 0 && now - since >= job.OverdueDays * Fmt.Day)
                     {
                         job.R.OverdueNoted = now;
                         save = true;
                         notes.Add(new Note { Kind = "overdue", JobId = job.Id,
-                            Title = job.Name + " has not run for " + Fmt.Count((now - since) / 86_400_000, "day"),
+                            Title = job.Name + " has not run for " + Fmt.Count((now - since) / Fmt.Day, "day"),
                             Message = job.R.LastOk > 0 ? "Its last successful run was " + Fmt.When(job.R.LastOk) + "." : "It has not completed a run yet." });
                     }
                 }
@@ -700,7 +700,7 @@ public sealed class Engine : IDisposable
     {
         if (job.OverdueDays <= 0 || !job.Enabled) return false;
         var since = job.R.LastOk > 0 ? job.R.LastOk : job.R.Created;
-        return since > 0 && Clock.Now - since >= job.OverdueDays * 86_400_000L;
+        return since > 0 && Clock.Now - since >= job.OverdueDays * Fmt.Day;
     }
 
     /// When a job that was last scheduled at <paramref name="after"/> next comes due. Pure.
@@ -710,7 +710,7 @@ public sealed class Engine : IDisposable
         switch (t.Schedule)
         {
             case ScheduleKind.Minutes:
-                return after + Math.Max(1, t.EveryMinutes) * 60_000L;
+                return after + Math.Max(1, t.EveryMinutes) * Fmt.Min;
 
             case ScheduleKind.Hourly:
             {
@@ -763,7 +763,7 @@ public sealed class Engine : IDisposable
             var network = job.Source.StartsWith("\\\\", StringComparison.Ordinal) ||
                 job.Dest.StartsWith("\\\\", StringComparison.Ordinal) ||
                 job.SourceVol?.Kind == "network" || job.DestVol?.Kind == "network";
-            if (!network || !st.Known || Environment.TickCount64 - st.LastShareCheck >= 60_000)
+            if (!network || !st.Known || Environment.TickCount64 - st.LastShareCheck >= Fmt.Min)
             {
                 st.LastShareCheck = Environment.TickCount64;
                 var why = "";
@@ -908,6 +908,6 @@ public sealed class Engine : IDisposable
             _rev++;
             return null;
         }
-        catch (Exception ex) { return Ferry.Core.Runner.Plain(ex); }
+        catch (Exception ex) { return Runner.Plain(ex); }
     }
 }

@@ -18,11 +18,11 @@ public static class Runner
         int code = Native.Code(e);
         return code switch
         {
-            5 => "Windows refused access to it.",
-            32 or 33 => "It is open in another program.",
-            39 or 112 => "The drive is full.",
-            223 => "It is too large for the drive's format.",
-            2 or 3 => "It is no longer there.",
+            Native.ErrAccessDenied => "Windows refused access to it.",
+            Native.ErrSharing or Native.ErrLock => "It is open in another program.",
+            Native.ErrHandleDiskFull or Native.ErrDiskFull => "The drive is full.",
+            Native.ErrFileTooLarge => "It is too large for the drive's format.",
+            Native.ErrFileNotFound or Native.ErrPathNotFound => "It is no longer there.",
             23 or 1117 => "The drive reported a read or write error (it may be failing).",
             123 or 267 => "The drive does not allow this name.",
             206 => "The path is too long for this drive.",

@@ -92,7 +92,7 @@ public static class Versions
 
 		Copier.Unprotect(src, s.Value.Attributes);
 		try { Native.Move(src, dst); }
-		catch (IOException ex) when (Native.Code(ex) == 17) // ERROR_NOT_SAME_DEVICE
+		catch (IOException ex) when (Native.Code(ex) == Native.ErrNotSameDevice)
 		{
 			string tmp = Paths.Join(Path.GetDirectoryName(dst)!, Paths.NewTempName());
 			byte[] h = Copier.CopyTo(src, tmp, verify: true, c);
@@ -115,7 +115,7 @@ public static class Versions
 	{
 		if (job.KeepDays <= 0 && job.KeepCount <= 0) return (0, 0);
 		if (!Native.DirExists(vroot)) return (0, 0);
-		long cutoff = job.KeepDays > 0 ? Clock.Now - job.KeepDays * 86_400_000L : long.MinValue;
+		long cutoff = job.KeepDays > 0 ? Clock.Now - job.KeepDays * Fmt.Day : long.MinValue;
 		Dictionary<string, int> seen = new(StringComparer.OrdinalIgnoreCase);
 		int files = 0;
 		long bytes = 0;

@@ -202,7 +202,7 @@ public static class Volumes
 		if (source == dest) return "The source and the destination are the same folder.";
 		if (Inside(dest, source)) return "The destination is inside the source folder. A backup inside the folder it backs up would copy itself.";
 		if (Inside(source, dest)) return "The source is inside the destination folder.";
-		if (job.Source.TrimEnd('\\').EndsWith("(Ferry versions)", StringComparison.OrdinalIgnoreCase) || job.Dest.TrimEnd('\\').EndsWith("(Ferry versions)", StringComparison.OrdinalIgnoreCase))
+		if (job.Source.TrimEnd('\\').EndsWith(Paths.VersionsSuffix, StringComparison.OrdinalIgnoreCase) || job.Dest.TrimEnd('\\').EndsWith(Paths.VersionsSuffix, StringComparison.OrdinalIgnoreCase))
 			return "That folder is one of Ferry's own versions areas.";
 		string? system = SystemFolder(dest);
 		if (system != null) return "The destination is " + system + ". Ferry does not write there; choose a folder of your own.";
