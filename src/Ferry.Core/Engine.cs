@@ -767,12 +767,12 @@ public sealed class Engine : IDisposable
             {
                 st.LastShareCheck = Environment.TickCount64;
                 var why = "";
-                var src = Volumes.Resolve(job.Source, job.SourceVol, out _, out var w1);
-                if (src == null) why = w1;
-                if (Volumes.Resolve(job.Dest, job.DestVol, out _, out var w2) == null)
+                var src = Volumes.Resolve(job.Source, job.SourceVol, out _, out var srcWhy);
+                if (src == null) why = srcWhy;
+                if (Volumes.Resolve(job.Dest, job.DestVol, out _, out var dstWhy) == null)
                 {
                     src = null;
-                    if (why == "") why = w2;
+                    if (why == "") why = dstWhy;
                 }
                 lock (_gate)
                 {
@@ -872,7 +872,7 @@ public sealed class Engine : IDisposable
             // The destination's last-sync records, read before anything is set aside, so each
             // shelved copy there is recorded with what it held.
             var state = Data.LoadSync(job.Id);
-            long Recorded(string rel, Dictionary<string, SyncRow> arr) => arr.TryGetValue(rel, out var r) ? r.Arrived : 0;
+            long Recorded(string rel, Dictionary<string, SyncRow> rows) => rows.TryGetValue(rel, out var r) ? r.Arrived : 0;
 
             void Shelve(string rel)
             {

@@ -98,7 +98,7 @@ public static class Planner
                     if (D.Dir)
                     {
                         plan.Items.Add(new PlanItem { Op = Op.RemoveDir, To = Side.Dest, Rel = D.Rel, Why = "A file has this name at the source." });
-                        plan.Items.Add(Hazard(Side.Dest, S.Rel, S, null, "New at the source (replaces a folder of the same name)."));
+                        plan.Items.Add(CopyItem(Side.Dest, S.Rel, S, null, "New at the source (replaces a folder of the same name)."));
                     }
                     else
                     {
@@ -156,7 +156,7 @@ public static class Planner
             {
                 // ---- One-way sync and mirror -----------------------------------
                 if (S != null && D == null)
-                    plan.Items.Add(Hazard(Side.Dest, S.Rel, S, null, "New at the source."));
+                    plan.Items.Add(CopyItem(Side.Dest, S.Rel, S, null, "New at the source."));
                 else if (S != null && D != null)
                 {
                     bool same;
@@ -172,7 +172,7 @@ public static class Planner
                     }
                     else same = Volumes.Same(S.Size, S.Mtime, D.Size, D.Mtime, coarse);
                     if (same) Remember(rel, S, D, R);
-                    else plan.Items.Add(Hazard(Side.Dest, S.Rel, S, D, S.Size != D.Size ? "Changed at the source (the size differs)."
+                    else plan.Items.Add(CopyItem(Side.Dest, S.Rel, S, D, S.Size != D.Size ? "Changed at the source (the size differs)."
                         : job.Checksum ? "Changed at the source (the contents differ)." : "Changed at the source (the modified time differs)."));
                 }
                 else if (job.Mode == Mode.Mirror)
@@ -201,20 +201,20 @@ public static class Planner
                     else if (same.Value) Remember(rel, S, D, null);
                     else plan.Items.Add(new PlanItem { Op = Op.Conflict, To = Side.Dest, Rel = S.Rel, Size = S.Size + D.Size, FromSize = S.Size, FromMtime = S.Mtime, ToSize = D.Size, ToMtime = D.Mtime, Why = "Different on the two sides, and Ferry has no record of either. Both are kept.", ConflictNote = "New on both sides with different contents" });
                 }
-                else if (S != null) plan.Items.Add(Hazard(Side.Dest, S.Rel, S, null, "New at the source."));
-                else plan.Items.Add(Hazard(Side.Source, D!.Rel, D, null, "New at the destination."));
+                else if (S != null) plan.Items.Add(CopyItem(Side.Dest, S.Rel, S, null, "New at the source."));
+                else plan.Items.Add(CopyItem(Side.Source, D!.Rel, D, null, "New at the destination."));
                 continue;
             }
 
             // ---- Two-way sync ------------------------------------------------------
-            bool sideChanged = S != null && !Volumes.Same(S.Size, S.Mtime, R.SSize, R.SMtime, srcCoarse);
-            bool otherChanged = D != null && !Volumes.Same(D.Size, D.Mtime, R.DSize, R.DMtime, dstCoarse);
+            bool srcChanged = S != null && !Volumes.Same(S.Size, S.Mtime, R.SSize, R.SMtime, srcCoarse);
+            bool dstChanged = D != null && !Volumes.Same(D.Size, D.Mtime, R.DSize, R.DMtime, dstCoarse);
 
             if (S != null && D != null)
             {
-                if (!sideChanged && !otherChanged) { if (R.Rel != S.Rel) Remember(rel, S, D, R); }
-                else if (sideChanged && !otherChanged) plan.Items.Add(Hazard(Side.Dest, S.Rel, S, D, "Changed at the source."));
-                else if (otherChanged && !sideChanged) plan.Items.Add(Hazard(Side.Source, S.Rel, D, S, "Changed at the destination."));
+                if (!srcChanged && !dstChanged) { if (R.Rel != S.Rel) Remember(rel, S, D, R); }
+                else if (srcChanged && !dstChanged) plan.Items.Add(CopyItem(Side.Dest, S.Rel, S, D, "Changed at the source."));
+                else if (dstChanged && !srcChanged) plan.Items.Add(CopyItem(Side.Source, S.Rel, D, S, "Changed at the destination."));
                 else
                 {
                     bool? same = Volumes.Same(S.Size, S.Mtime, D.Size, D.Mtime, coarse) ? true : S.Size == D.Size ? CompareContent(shown, S, D) : false;
@@ -228,12 +228,12 @@ public static class Planner
             // Gone from one side since the last sync: a copy changed since then is kept and copied back.
             if (S != null)
             {
-                if (sideChanged) plan.Items.Add(Hazard(Side.Dest, S.Rel, S, null, "Deleted at the destination but changed at the source. The changed file is kept and copied back.", "Deleted at the destination, changed at the source"));
+                if (srcChanged) plan.Items.Add(CopyItem(Side.Dest, S.Rel, S, null, "Deleted at the destination but changed at the source. The changed file is kept and copied back.", "Deleted at the destination, changed at the source"));
                 else plan.Items.Add(RemoveAt(Side.Source, S.Rel, S, "Deleted at the destination. It moves to the versions area."));
             }
             else
             {
-                if (otherChanged) plan.Items.Add(Hazard(Side.Source, D!.Rel, D, null, "Deleted at the source but changed at the destination. The changed file is kept and copied back.", "Deleted at the source, changed at the destination"));
+                if (dstChanged) plan.Items.Add(CopyItem(Side.Source, D!.Rel, D, null, "Deleted at the source but changed at the destination. The changed file is kept and copied back.", "Deleted at the source, changed at the destination"));
                 else plan.Items.Add(RemoveAt(Side.Dest, D!.Rel, D, "Deleted at the source. It moves to the versions area."));
             }
         }
@@ -317,7 +317,7 @@ public static class Planner
 
     internal static int Depth(string rel) => rel.Count(c => c == '\\');
 
-    internal static PlanItem Hazard(Side to, string rel, Entry from, Entry? over, string why, string conflict = "") => new()
+    internal static PlanItem CopyItem(Side to, string rel, Entry from, Entry? over, string why, string conflict = "") => new()
     {
         Op = over == null ? Op.Copy : Op.Update, To = to, Rel = rel, Size = from.Size, Why = why,
         FromSize = from.Size, FromMtime = from.Mtime, ToSize = over?.Size ?? -1, ToMtime = over?.Mtime ?? 0,

@@ -157,7 +157,7 @@ public static class Versions
 		string vroot = Paths.VersionsRoot(dest);
 		string prefix = folder == "" ? "" : folder + "\\";
 		var all = db.Versions(job.Id).Where(v => v.Side == Side.Dest && (prefix == "" || v.Rel.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))).ToList();
-		var latest = all.GroupBy(v => v.Rel, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
+		var counts = all.GroupBy(v => v.Rel, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
 		var sync = db.LoadSync(job.Id);
 		List<SnapItem> shown = new();
 		HashSet<string> have = new(StringComparer.OrdinalIgnoreCase);
@@ -177,7 +177,7 @@ public static class Versions
 				long arrived = sync.TryGetValue(rel, out var row) ? row.Arrived : 0;
 				if (asOf is { } a && arrived > a) continue; // did not exist yet
 				have.Add(rel);
-				shown.Add(new SnapItem { Rel = rel, Name = Paths.Leaf(rel), Size = e.Size, Mtime = e.Mtime, Path = Paths.Join(dest, rel), Versions = latest.GetValueOrDefault(rel) });
+				shown.Add(new SnapItem { Rel = rel, Name = Paths.Leaf(rel), Size = e.Size, Mtime = e.Mtime, Path = Paths.Join(dest, rel), Versions = counts.GetValueOrDefault(rel) });
 			}
 		}
 
@@ -186,13 +186,13 @@ public static class Versions
 			// The copy an earlier moment had is the one that was set aside once the moment came.
 			foreach (var v in all)
 				if (v.Arrived <= at && v.Archived > at && have.Add(v.Rel))
-					shown.Add(new SnapItem { Rel = v.Rel, Name = Paths.Leaf(v.Rel), Size = v.Size, Mtime = v.Mtime, Path = Paths.Join(vroot, v.Store), Current = false, Versions = latest.GetValueOrDefault(v.Rel), Archived = v.Archived, Reason = v.Reason });
+					shown.Add(new SnapItem { Rel = v.Rel, Name = Paths.Leaf(v.Rel), Size = v.Size, Mtime = v.Mtime, Path = Paths.Join(vroot, v.Store), Current = false, Versions = counts.GetValueOrDefault(v.Rel), Archived = v.Archived, Reason = v.Reason });
 		}
 		else if (includeDeleted)
 		{
 			foreach (var v in all)
 				if (have.Add(v.Rel))
-					shown.Add(new SnapItem { Rel = v.Rel, Name = Paths.Leaf(v.Rel), Size = v.Size, Mtime = v.Mtime, Path = Paths.Join(vroot, v.Store), Current = false, Versions = latest.GetValueOrDefault(v.Rel), Archived = v.Archived, Reason = v.Reason });
+					shown.Add(new SnapItem { Rel = v.Rel, Name = Paths.Leaf(v.Rel), Size = v.Size, Mtime = v.Mtime, Path = Paths.Join(vroot, v.Store), Current = false, Versions = counts.GetValueOrDefault(v.Rel), Archived = v.Archived, Reason = v.Reason });
 		}
 
 		// Folders that hold only versioned files still need to be restorable as folders.
