@@ -31,7 +31,7 @@ public sealed class CopyControl
         if (gate is not null && !gate.IsSet)
         {
             _watch.Stop();                                    // a held copy has not been sending
-            Go!.Wait(Ct);
+            gate.Wait(Ct);
             _watch.Start();
         }
 

@@ -48,7 +48,7 @@ public static class Planner
 
         bool srcCoarse = Volumes.Coarse(src, sv), dstCoarse = Volumes.Coarse(dst, dv);
         bool coarse = srcCoarse || dstCoarse;
-        bool fat = (dv != null && dv.Fs.Equals("FAT32", StringComparison.OrdinalIgnoreCase)) || (dv != null && dv.Fs.Equals("FAT", StringComparison.OrdinalIgnoreCase));
+        bool fat = dv != null && (dv.Fs.Equals("FAT32", StringComparison.OrdinalIgnoreCase) || dv.Fs.Equals("FAT", StringComparison.OrdinalIgnoreCase));
 
         // A name that is a file on one side and a folder on the other must not be touched, and
         // neither must anything below it.
@@ -264,9 +264,8 @@ public static class Planner
         static int Rank(PlanItem i) => i.Op switch { Op.CaseFix => 0, Op.Remove => 1, Op.RemoveDir => 2,
             Op.MakeDir => 3, Op.Copy or Op.Update => 4, _ => 5 };
         // Folders are removed deepest first, and made and renamed parents first.
-        var seq = plan.Items.OrderBy(Rank).ThenBy(i => i.Op == Op.RemoveDir ? -Depth(i.Rel) : i.Op is Op.MakeDir or Op.CaseFix ? Depth(i.Rel) : 0)
+        plan.Items = plan.Items.OrderBy(Rank).ThenBy(i => i.Op == Op.RemoveDir ? -Depth(i.Rel) : i.Op is Op.MakeDir or Op.CaseFix ? Depth(i.Rel) : 0)
             .ThenBy(i => i.Rel, StringComparer.OrdinalIgnoreCase).ThenBy(i => i.To).ToList();
-        plan.Items = seq;
     }
 
     private static void Guards(Job job, Plan plan, string src, string dst)

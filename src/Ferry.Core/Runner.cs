@@ -189,11 +189,10 @@ public static class Runner
         {
             var got = Native.Stat(Paths.Join(Root(side), rel));
             if (got is not { } d) return null;
-            var r = d;
             // An ExFAT/FAT copy reads its times back in the drive's own coarse steps.
             // Put it on the same grid, or every file on it looks modified forever.
-            if (Hooks.IsFat(Root(side))) r.Written = Hooks.FatRound(r.Written) + Hooks.FatShift;
-            return r;
+            if (Hooks.IsFat(Root(side))) d.Written = Hooks.FatRound(d.Written) + Hooks.FatShift;
+            return d;
         }
         public long Arrived(string rel) => State.TryGetValue(rel, out var r) ? r.Arrived : 0;
         public void Put(SyncRow row) { State[row.Rel] = row; Db.PutSync(Job.Id, row); }
