@@ -342,7 +342,7 @@ public sealed class MainWindow : Window
         var engine = App.Engine;
         var jobs = engine.Jobs();
         var reviews = ((ConflictsPage)_pages["Conflicts"]).OpenCount;
-        ((RadioButton)_nav["Conflicts"]).Content = reviews > 0 ? $"Conflicts ({reviews})" : "Conflicts";
+        _nav["Conflicts"].Content = reviews > 0 ? $"Conflicts ({reviews})" : "Conflicts";
 
         // The tray dot, mirrored in words down here: Paused / Running / Needs attention / all well.
         if (engine.Paused)

@@ -27,10 +27,8 @@ public static class Form
     /// <summary>The non-empty, de-duplicated lines of a box - one entry per row, commas and semicolons as well when told.</summary>
     public static List<string> Entries(TextBox box, bool commas = false)
     {
-        var seen = new List<string>();
-        seen.AddRange(box.Text.Split(commas ? ['\r', '\n', ',', ';'] : ['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Distinct(StringComparer.OrdinalIgnoreCase));
-        return seen;
+        return box.Text.Split(commas ? ['\r', '\n', ',', ';'] : ['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     public static int Int(TextBox box, int fallback, int min, int max)

@@ -87,7 +87,7 @@ public sealed class HistoryPage : PageBase
             catch (Exception ex) { Log.Write("Export: " + ex.Message); }
         });
 
-        var who = Kit.T(r.Message, 13, r.Ok ? Kit.Fg : r.Result is "Failed" or "Interrupted" ? Kit.Bad : Kit.Watch, false, true);
+        var message = Kit.T(r.Message, 13, r.Ok ? Kit.Fg : r.Result is "Failed" or "Interrupted" ? Kit.Bad : Kit.Watch, false, true);
         var when = Kit.T($"{Fmt.When(r.Started)}  ·  started by: {r.Trigger.ToLowerInvariant()}  ·  took {Fmt.Span(r.Ms)}"
             + (r.CopyMs > 200 && r.Bytes > 0 ? $"  ·  {Fmt.Size(r.Bytes)} at {Fmt.Speed(r.Speed)}" : "")
             + (all.Count >= 20_000 ? $"  ·  the list shows the first {20_000:N0} lines, problems first" : ""), 12, Kit.Dim, false, true);
@@ -96,7 +96,7 @@ public sealed class HistoryPage : PageBase
         {
             _detail.Visibility = Visibility.Collapsed;
             _runs.ClearSelection();
-        }, who, when, Form.Row(filters, export), _items);
+        }, message, when, Form.Row(filters, export), _items);
 
         Fill(all);
         _detail.Visibility = Visibility.Visible;

@@ -42,7 +42,7 @@ public sealed class JobCard : Border
 
         var engine = App.Engine;
 
-        var restore = Kit.Ghost("Compare", () => Mw().OpenCompare(_id, true));
+        var compare = Kit.Ghost("Compare", () => Mw().OpenCompare(_id, true));
         _run = Kit.Ghost("Run now", () =>
         {
             var st = engine.Status(_id);
@@ -59,7 +59,7 @@ public sealed class JobCard : Border
                 case "ok": say(""); return;
             }
         });
-        var back = Kit.Ghost("Restore", () => Mw().OpenRestore(_id));
+        var restore = Kit.Ghost("Restore", () => Mw().OpenRestore(_id));
         var hist = Kit.Ghost("History", () => Mw().OpenHistory(_id));
         var more = Kit.Ghost("More ▾", () => { });
         more.Click += (_, _) =>
@@ -121,7 +121,7 @@ public sealed class JobCard : Border
         more.Margin = new Thickness(0);
 
         var top = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
-        foreach (Button b in new[] { restore, _run, back, hist, more })
+        foreach (Button b in new[] { compare, _run, restore, hist, more })
             top.Children.Add(b);
         _dot.Margin = new Thickness(0, 0, 11, 0);
         _mode.Margin = new Thickness(12, 0, 0, 2);

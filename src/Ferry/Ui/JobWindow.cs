@@ -118,7 +118,7 @@ public sealed class JobWindow : Window
         _guardMin   = Form.Box(50, job.GuardMinFiles.ToString());
         _overdue    = Form.Box(50, job.OverdueDays.ToString());
 
-        var useless = Kit.Link("Put the usual exclusions back", () =>
+        var resetExclusions = Kit.Link("Put the usual exclusions back", () =>
             _exclude.Text = string.Join(Environment.NewLine, Ferry.Core.Filters.DefaultExclude), 12.5);
 
         var save   = new Button { Content = _isNew ? "Save and compare" : "Save", Margin = new Thickness(0, 0, 10, 0) };
@@ -153,7 +153,7 @@ public sealed class JobWindow : Window
 
             Kit.Titled("What to leave out", Kit.Stack(10,
                 Kit.Row(14, null,
-                    Kit.Stack(6, Form.Label("Leave out (one per line)"), _exclude, useless),
+                    Kit.Stack(6, Form.Label("Leave out (one per line)"), _exclude, resetExclusions),
                     Kit.Stack(6, Form.Label("Take only (one per line; empty = everything)"), _include)),
                 Form.Hint("A line without a backslash is a name at any depth (*.bak, node_modules); a line " +
                           "with one is a path from the top of the source (Projects\\Old). * and ? are " +

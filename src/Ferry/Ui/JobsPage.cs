@@ -45,13 +45,13 @@ public sealed class JobsPage : PageBase
         var bar = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var element in new[] { newButton, runAll, _pause, import, export }) bar.Children.Add(element);
 
-        var node = new Button { Content = "Make your first job", HorizontalAlignment = HorizontalAlignment.Left };
-        node.Click += (_, _) => Edit(null);
+        var firstJob = new Button { Content = "Make your first job", HorizontalAlignment = HorizontalAlignment.Left };
+        firstJob.Click += (_, _) => Edit(null);
         _empty = Kit.Card(Kit.Stack(12,
             Kit.T("Pair a folder with another folder", 18, bold: true),
             Kit.T("A job is a source folder, a destination folder (on an external drive, a second disk or a network share), a mode and a trigger. Ferry keeps the destination up to date, keeps older versions of changed and deleted files for a while, and always shows you what it is going to do before the first run.", 13, color: Kit.Dim, wrap: true),
             Kit.T("The destination is plain files and folders. They open in Explorer with no special software.", 13, color: Kit.Dim, wrap: true),
-            node), 24);
+            firstJob), 24);
         _note.Visibility = Visibility.Collapsed;
 
         Content = Kit.Stack(14, bar, _note, _empty, _list);

@@ -336,8 +336,8 @@ public static class Kit
     /// <summary>A label/value table, aligned - for "Known facts" style cards.</summary>
     public static Table Facts(System.Collections.Generic.IEnumerable<string[]> rows, bool withSource = false)
     {
-        var table = withSource ? new Table((Name: "", Fill: 1.5, IsNumeric: false), (Name: "", Fill: 1.2, IsNumeric: false), (Name: "", Fill: 1.5, IsNumeric: false))
-                               : new Table((Name: "", Fill: 1.0, IsNumeric: false), (Name: "", Fill: 2.7, IsNumeric: false));
+        var table = withSource ? new Table(("", 1.5, false), ("", 1.2, false), ("", 1.5, false))
+                               : new Table(("", 1.0, false), ("", 2.7, false));
         table.SetRows(rows.Where(r => r.Length > 1 && !string.IsNullOrEmpty(r[1]) && r[1] != "–").ToList(),
                       (_, c) => c == 1 ? Fg : c == 0 ? Dim : Faint,
                       "Nothing to show yet.", null, true);

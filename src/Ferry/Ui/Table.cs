@@ -65,9 +65,8 @@ public sealed class Table : Grid
             for (int c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
                 string text = rows[r][c];
-                double size = 12.5;
                 var brush = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
-                var t = Kit.T(text, size, brush, false, wrap);
+                var t = Kit.T(text, 12.5, brush, false, wrap);
                 t.IsHitTestVisible = click is null;
                 Add(t, r + 1, c, top: 7, bottom: 0);
             }
