@@ -413,7 +413,7 @@ public sealed class Engine : IDisposable
                     using var cs = CancellationTokenSource.CreateLinkedTokenSource(w.Cts.Token, _stop.Token);
                     try { w.Done!.TrySetResult(Runner.Compare(job, Data, cs.Token, text => w.Progress.Current = text)); }
                     catch (OperationCanceledException) { w.Done!.TrySetCanceled(); }
-                    lock (_gate) if (Find(job.Id) is { } current) Data.SaveJob(current);
+                    lock (_gate) SaveCurrent(job.Id);
                     continue;
                 }
                 RunJob(job, st, w);
@@ -463,7 +463,7 @@ public sealed class Engine : IDisposable
                 st.PendingPlan = outcome.Plan;
                 job.R.LastResult = rec.Result;
                 job.R.LastMessage = rec.Message;
-                if (Find(job.Id) is { } current) Data.SaveJob(current);
+                SaveCurrent(job.Id);
                 if (!was) notes.Add(new Note { Kind = "approve", JobId = job.Id,
                     Title = job.Name + " is waiting for your OK",
                     Message = "This run would remove or replace an unusually large share of the files. Open Ferry to see the numbers." });
@@ -513,9 +513,7 @@ public sealed class Engine : IDisposable
 
                 if (clean && Allowed()) Expire(job);
                 (r.VersionCount, r.VersionBytes) = Data.VersionTotals(job.Id);
-                // The job as it stands now, which shares this runtime: an edit made during the run is
-                // kept, and a job deleted during it stays deleted.
-                if (Find(job.Id) is { } current) Data.SaveJob(current);
+                SaveCurrent(job.Id);
 
                 if (rec.Result == "Nothing to do" && w.Trigger == "Files changed" && rec.Skipped == 0)
                     Data.DeleteRun(rec.Id);
@@ -551,6 +549,13 @@ public sealed class Engine : IDisposable
             }
         }
         foreach (var n in notes) Notify?.Invoke(n);
+    }
+
+    /// <summary>Saves the job as it stands now, which shares the runtime a run or a tick was given: an
+    /// edit made meanwhile is kept, and a job deleted meanwhile stays deleted.</summary>
+    private void SaveCurrent(string id)
+    {
+        if (Find(id) is { } current) Data.SaveJob(current);
     }
 
     private static string Short(string text) =>
@@ -689,7 +694,7 @@ public sealed class Engine : IDisposable
                 }
                 else if (fire != null && st.Attention == "approve") fire = null;   // don't keep copying past a held plan
 
-                if ((save || fire != null) && Find(job.Id) is { } current) Data.SaveJob(current);
+                if (save || fire != null) SaveCurrent(job.Id);
             }
             if (fire != null) Enqueue(new Work { JobId = job.Id, Trigger = fire });
         }
@@ -904,7 +909,7 @@ public sealed class Engine : IDisposable
 
             Data.CloseConflict(c.Id);
             (job.R.VersionCount, job.R.VersionBytes) = Data.VersionTotals(job.Id);
-            lock (_gate) if (Find(job.Id) is { } current) Data.SaveJob(current);
+            lock (_gate) SaveCurrent(job.Id);
             _rev++;
             return null;
         }
